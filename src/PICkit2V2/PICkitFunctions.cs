@@ -334,8 +334,9 @@ namespace PICkit2V2
 
         private static int download(byte[] data, int startIndex, bool clear)
         {
-            int length = Math.Min(data.Length - startIndex, clear ? 61 : 62);
-            byte[] commands = new byte[length + 3];
+            int header = clear ? 3 : 2;
+            int length = Math.Min(data.Length - startIndex, 64 - header);
+            byte[] commands = new byte[header + length];
             int i = 0;
             if (clear)
                 commands[i++] = Constants.CLR_DOWNLOAD_BUFFER;

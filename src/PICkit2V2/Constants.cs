@@ -4,7 +4,7 @@ namespace PICkit2V2
     {
         public enum PICkit2USB { notFound, success, firmwareInvalid, bootloader }
 
-        public enum PICkit2PWR { no_response, noerror, vdderror, vpperror, vddvpperrors }
+        public enum PICkit2PWR { noresponse, noerror, vdderror, vpperror, vddvpperrors }
 
         public enum FileRead { success, failed }
 
@@ -33,7 +33,7 @@ namespace PICkit2V2
         public const byte BL_READ_FLASH = 0x01;
         public const byte BL_WRITE_FLASH = 0x02;
         public const byte BL_RESET = 0xFF;
-        public const byte BL_MODE = 0x42;
+        public const byte BL_MODE = 0xB0;
         public const int BL_BLOCK_SIZE = 32;
         // The "firmware loaded" key: the bootloader starts the image after a reset only when
         // it finds the key here.

@@ -70,7 +70,7 @@ namespace PICkit2V2
         public static Constants.PICkit2PWR PowerStatus()
         {
             if (!writeUSB(new byte[] { Constants.READ_STATUS }) || !readUSB())
-                return Constants.PICkit2PWR.no_response;
+                return Constants.PICkit2PWR.noresponse;
             int status = Usb_read_array[1] | Usb_read_array[2] << 8;
             bool vddError = (status & Constants.STATUS_VDD_ERROR) != 0;
             bool vppError = (status & Constants.STATUS_VPP_ERROR) != 0;

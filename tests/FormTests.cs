@@ -92,6 +92,7 @@ public class FormTests
                 Click(form, Button(form));
                 Assert.Equal("Programming successful.", Status(form));
                 Assert.Equal(value | value << 8, ChipWord(chip == "2083" ? 0x0100 : 0x0FF0));
+                Assert.Equal(0xEF00 | value >> 1, ChipWord(0x200028));      // the debug vector's first word
             }
             if (chip == "4C01")
                 Assert.Equal(0xF7A1, ChipWord(0xFFF8));      // config, in the last row

@@ -12,7 +12,6 @@ namespace QwikProgram2v2
         [STAThread]
         static void Main()
         {
-            Application.EnableVisualStyles();
             Application.Run(new QwikProgram2Form());
         }
     }

@@ -36,8 +36,7 @@ public class FormTests
             Environment.SetEnvironmentVariable("PK2_STANDIN_FIRMWARE", firmware);
             Environment.SetEnvironmentVariable("PK2_STANDIN_CHIP", chip);
             Environment.SetEnvironmentVariable("PK2_STANDIN_POWER", power);
-            Menu(form, "Device", "Detect").PerformClick();
-            WaitReady(form);
+            Click(form, Menu(form, "Device", "Detect"));
             Assert.Equal(status, Status(form));
             Assert.Equal(firmware == "1.5.4" || firmware == "bootloader" ? "Update" : "Write", Button(form).Text);
         }

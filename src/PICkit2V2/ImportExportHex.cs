@@ -23,16 +23,9 @@ namespace PICkit2V2
                     long address = record.Key + i;
                     int shift = (int)(address % hexBytes) * 8;
                     if (address < part.ProgramMem * hexBytes)
-                    {
-                        uint[] words = PICkitFunctions.DeviceBuffers.ProgramMemory;
-                        words[address / hexBytes] = withByte(words[address / hexBytes], shift, record.Value[i]);
-                    }
+                        storeByte(PICkitFunctions.DeviceBuffers.ProgramMemory, address / hexBytes, shift, record.Value[i]);
                     if (address >= part.ConfigAddr && address < part.ConfigAddr + part.ConfigWords * hexBytes)
-                    {
-                        uint[] words = PICkitFunctions.DeviceBuffers.ConfigWords;
-                        long index = (address - part.ConfigAddr) / hexBytes;
-                        words[index] = withByte(words[index], shift, record.Value[i]);
-                    }
+                        storeByte(PICkitFunctions.DeviceBuffers.ConfigWords, (address - part.ConfigAddr) / hexBytes, shift, record.Value[i]);
                 }
             }
             return Constants.FileRead.success;
@@ -88,9 +81,9 @@ namespace PICkit2V2
             return records;
         }
 
-        private static uint withByte(uint word, int shift, byte value)
+        private static void storeByte(uint[] words, long index, int shift, byte value)
         {
-            return (word & ~(0xFFu << shift)) | ((uint)value << shift);
+            words[index] = (words[index] & ~(0xFFu << shift)) | ((uint)value << shift);
         }
     }
 }

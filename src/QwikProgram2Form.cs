@@ -318,6 +318,8 @@ namespace QwikProgram2v2
             // This event handler is called when the background thread finishes.
             // This method runs on the main thread.
             state = QP2State.ready;
+            if (e.Error != null)
+                labelStatus.Text = "Error: " + e.Error.Message;
             updateGUI();
         }
 
@@ -401,6 +403,11 @@ namespace QwikProgram2v2
             else if (needFirmwareUpdate)
             {
                 mBW.RunWorkerAsync(QP2Task.downloadFW);
+            }
+            else
+            {
+                state = QP2State.ready;
+                updateGUI();
             }
         }
 
@@ -575,12 +582,11 @@ namespace QwikProgram2v2
                 TextReader vecFileStream = vecfile.OpenText();
 
                 string vecFileLine = vecFileStream.ReadLine();
+                vecFileStream.Close();
                 // The value is parsed as a signed 32-bit number, then reinterpreted as uint, so
                 // eight hex digits with the top bit set are still accepted.
                 debugVector = (uint)Int32.Parse(vecFileLine,
                     System.Globalization.NumberStyles.AllowHexSpecifier);
-
-                vecFileStream.Close();
             }
             // -------------------------------
 
@@ -637,8 +643,9 @@ namespace QwikProgram2v2
             }
 
             // debugFW is cleared before re-detecting so that a successful response now counts as
-            // detected.
+            // detected, and the firmware image name so that Write waits for an image of the chip.
             debugFW = false;
+            hexFilename = "";
             detectEverything(bw, false);
         }
 
@@ -736,7 +743,8 @@ namespace QwikProgram2v2
             bw.ReportProgress(0, "Writing device...");
 
             // The image is re-read from disk here, because the OSCCAL and config handling above
-            // have changed the buffers.
+            // have changed the buffers; the saved OSCCAL is then put back in the last word.
+            uint savedOSCCAL = PICkitFunctions.DeviceBuffers.OSCCAL;
             PICkitFunctions.ResetBuffers();
             Constants.FileRead ret = ImportExportHex.ImportHexFile(hexFilename);
             if (ret != Constants.FileRead.success)
@@ -744,6 +752,8 @@ namespace QwikProgram2v2
                 bw.ReportProgress(0, "Couldn't read hex file.");
                 return;
             }
+            if (PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].OSSCALSave)
+                PICkitFunctions.DeviceBuffers.ProgramMemory[PICkitFunctions.DeviceBuffers.ProgramMemory.Length - 1] = savedOSCCAL;
 
             // Handle config
             bool configRemoved = false;
@@ -1100,6 +1110,8 @@ namespace QwikProgram2v2
 
             if (cbool == false)
             {
+                PICkitFunctions.RunScript(PICkitScripts.ScriptVppOff, 1);
+                conditionalVDDOff();
                 bw.ReportProgress(0, "Debug vector verification failed.");
                 return false;
             }
@@ -1343,6 +1355,8 @@ namespace QwikProgram2v2
                 debugVectorAry[2] != 0xff ||
                 debugVectorAry[3] != 0xff)
             {
+                PICkitFunctions.RunScript(PICkitScripts.ScriptVppOff, 1);
+                conditionalVDDOff();
                 bw.ReportProgress(0, "Debug vector erasure failed.");
                 return false;
             }

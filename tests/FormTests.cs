@@ -130,6 +130,18 @@ public class FormTests
     }
 
     [Fact]
+    public void WriteDuringAContentionWarningLeavesTheFormReady()
+    {
+        using (QwikProgram2Form form = Start(power: "vdd"))
+        {
+            Open(form, K20Image("contention.hex", 0x42));
+            Click(form, Button(form));
+            Assert.Equal("Warning: Vdd contention detected.", Status(form));
+            Assert.True(Menu(form, "Device", "Detect").Enabled);
+        }
+    }
+
+    [Fact]
     public void UpdateLoadsTheFirmwareIntoAProgrammerWithOldFirmware()
     {
         using (QwikProgram2Form form = Start("1.5.4"))
@@ -148,6 +160,8 @@ public class FormTests
             Click(form, Button(form));
             Assert.Equal("PICkit 2 v2.1.0, PIC18F45K20 rev. 03 detected.", Status(form));
             Assert.Equal("Write", Button(form).Text);
+            Assert.Equal("(no hex file loaded)", Label(form));     // the firmware is no image for the chip
+            Assert.False(Button(form).Enabled);
         }
     }
 

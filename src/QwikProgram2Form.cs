@@ -341,7 +341,6 @@ namespace QwikProgram2v2
         private void mBW_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             // This method runs on a thread other than the main thread.
-            int param = (int)e.Argument;
             BackgroundWorker bw = (BackgroundWorker)sender;
             QP2Task task = (QP2Task)e.Argument;
             switch (task)
@@ -709,13 +708,11 @@ namespace QwikProgram2v2
                 // along with the image after the bulk erase.
                 PICkitFunctions.DeviceBuffers.ProgramMemory[PICkitFunctions.DeviceBuffers.ProgramMemory.Length - 1] = PICkitFunctions.DeviceBuffers.OSCCAL;
             }
-            uint temporaryUint = PICkitFunctions.DeviceBuffers.OSCCAL;
 
             if (PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].BandGapMask > 0)
             {
                 PICkitFunctions.ReadBandGap();
             }
-            temporaryUint = PICkitFunctions.DeviceBuffers.BandGap;
 
             // Erase device --------------------
             bool configExcluded = false;
@@ -777,7 +774,7 @@ namespace QwikProgram2v2
             // This keeps them out of the bulk write and the write-verify; they are written last,
             // in their own row, below.
             if (lastWordProgMem <
-                    (long)PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ProgramMem)
+                    PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ProgramMem)
             {
                 configRemoved = true;
                 
@@ -854,7 +851,7 @@ namespace QwikProgram2v2
                 {
                     ret2 = PICkitFunctions.DataDownload(downloadStr, ret2);
                 }
-                PICkitFunctions.RunScript((int)PICkitScripts.ScriptProgMem, locationsToDo);
+                PICkitFunctions.RunScript(PICkitScripts.ScriptProgMem, locationsToDo);
 
                 // Once 0x8000 words have gone, the next block's address is reloaded as 0x10000
                 // before writing continues. This is only needed for parts with a write-prep
@@ -891,7 +888,7 @@ namespace QwikProgram2v2
             // Bit 0 of debugVector is dropped: 0x1234 >> 1 = 0x91A, giving byte 0x1A. The same
             // layout is checked again in deviceVerify.
             debugVectorAry[0] = (byte)((debugVector >> 1) & 0xff);
-            debugVectorAry[1] = (byte)0xef;
+            debugVectorAry[1] = 0xef;
             debugVectorAry[2] = (byte)((debugVector >> 9) & 0xff);
             // Only four bits survive above bit 16, and the high nibble is forced to 0xF. For
             // 0x1234, bits 17-20 are zero, so the byte is 0xF0.
@@ -919,10 +916,8 @@ namespace QwikProgram2v2
             if (configRemoved)
                 writeLen -= configWords;
 
-            bool code = true;
-
             // verify file with what's written to the device
-            code = deviceVerify(bw, true, writeLen - 1, configExcluded);
+            bool code = deviceVerify(bw, true, writeLen - 1, configExcluded);
 
             // program config word if appropriate ----------
             if (code)
@@ -1009,7 +1004,7 @@ namespace QwikProgram2v2
                 int iterator = 0;
                 do
                 {
-                    PICkitFunctions.RunScriptUploadNoLen2((int)PICkitScripts.ScriptProgMemRd, locationsToDo);
+                    PICkitFunctions.RunScriptUploadNoLen2(PICkitScripts.ScriptProgMemRd, locationsToDo);
                     // Byte 0 of each upload is skipped, and 64 data bytes are taken from index 1
                     // onward.
                     Array.Copy(PICkitFunctions.Usb_read_array, 1, verifyArray, 0, 64);
@@ -1101,7 +1096,7 @@ namespace QwikProgram2v2
             // These must match the bytes written in deviceWrite: 0x1234 reads back as 0x1A, 0xEF,
             // 0x09, 0xF0.
             if (debugVectorAry[0] != (byte)((debugVector >> 1) & 0xff) ||
-                debugVectorAry[1] != (byte)0xef ||
+                debugVectorAry[1] != 0xef ||
                 debugVectorAry[2] != (byte)((debugVector >> 9) & 0xff) ||
                 debugVectorAry[3] != (byte)(0xf0 | ((debugVector >> 17) & 0xf)))
             {
@@ -1134,10 +1129,10 @@ namespace QwikProgram2v2
             // Config is read back only when it lies above program memory. Config inside program
             // memory was already covered by the program-memory compare.
             if (configWords > 0 && configLocation >
-                (long)PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ProgramMem)
+                PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ProgramMem)
             {
                 PICkitFunctions.RunScript(PICkitScripts.ScriptVppOn, 1);
-                PICkitFunctions.RunScript((int)PICkitScripts.ScriptConfigRd, 1);
+                PICkitFunctions.RunScript(PICkitScripts.ScriptConfigRd, 1);
                 PICkitFunctions.UploadData();
                 PICkitFunctions.RunScript(PICkitScripts.ScriptVppOff, 1);
 
@@ -1228,7 +1223,7 @@ namespace QwikProgram2v2
 
             // clear config in buffer if config within erase area
             if (lastWordProgMem <
-                    (long)PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ProgramMem)
+                    PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ProgramMem)
             {
                 for (int i = 0; i < configWords; i++)
                 {
@@ -1260,7 +1255,7 @@ namespace QwikProgram2v2
             int iterator = 0;
             do
             {
-                PICkitFunctions.RunScriptUploadNoLen2((int)PICkitScripts.ScriptProgMemRd, locationsToDo);
+                PICkitFunctions.RunScriptUploadNoLen2(PICkitScripts.ScriptProgMemRd, locationsToDo);
                 Array.Copy(PICkitFunctions.Usb_read_array, 1, verifyArray, 0, 64);
                 PICkitFunctions.GetUpload();    // again to make ISSP work with 8 bit PICs
                 Array.Copy(PICkitFunctions.Usb_read_array, 1, verifyArray, 64, 64);
@@ -1363,10 +1358,10 @@ namespace QwikProgram2v2
 
             // --------------------------------
             if (configWords > 0 && lastWordProgMem >
-                (long)PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ProgramMem)
+                PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ProgramMem)
             {
                 PICkitFunctions.RunScript(PICkitScripts.ScriptVppOn, 1);
-                PICkitFunctions.RunScript((int)PICkitScripts.ScriptConfigRd, 1);
+                PICkitFunctions.RunScript(PICkitScripts.ScriptConfigRd, 1);
                 PICkitFunctions.UploadData();
                 PICkitFunctions.RunScript(PICkitScripts.ScriptVppOff, 1);
 

@@ -236,7 +236,7 @@ namespace QwikProgram2v2
             // timer
             // 
             this.timer.Interval = 5000;
-            this.timer.Tick += new System.EventHandler(this.timer1_Tick);
+            this.timer.Tick += new System.EventHandler(this.timer_Tick);
             // 
             // QwikProgram2Form
             // 
@@ -693,7 +693,7 @@ namespace QwikProgram2v2
             else return fullPath;
         }
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void timer_Tick(object sender, EventArgs e)
         {
                        
         }
@@ -846,10 +846,10 @@ namespace QwikProgram2v2
                     }
 
                 }
-                int ret2 = PICkitFunctions.DataClrAndDownload(downloadStr, 0);
-                while (ret2 < bufIndex)
+                int sent = PICkitFunctions.DataClrAndDownload(downloadStr, 0);
+                while (sent < bufIndex)
                 {
-                    ret2 = PICkitFunctions.DataDownload(downloadStr, ret2);
+                    sent = PICkitFunctions.DataDownload(downloadStr, sent);
                 }
                 PICkitFunctions.RunScript(PICkitScripts.ScriptProgMem, locationsToDo);
 
@@ -917,10 +917,10 @@ namespace QwikProgram2v2
                 writeLen -= configWords;
 
             // verify file with what's written to the device
-            bool code = deviceVerify(bw, true, writeLen - 1, configExcluded);
+            bool verified = deviceVerify(bw, true, writeLen - 1, configExcluded);
 
             // program config word if appropriate ----------
-            if (code)
+            if (verified)
             {
                 // Config lives outside program memory here. It is written by its own routine and
                 // checked with verifyConfig, and success is reported only if that check passes.
@@ -960,10 +960,10 @@ namespace QwikProgram2v2
                             downloadStr[i++] = (byte)(memory & 0xFF);
                         }
                     }
-                    int ret2 = PICkitFunctions.DataClrAndDownload(downloadStr, 0);
-                    while (ret2 < i)
+                    int sent = PICkitFunctions.DataClrAndDownload(downloadStr, 0);
+                    while (sent < i)
                     {
-                        ret2 = PICkitFunctions.DataDownload(downloadStr, ret2);
+                        sent = PICkitFunctions.DataDownload(downloadStr, sent);
                     }
                     PICkitFunctions.RunScript(PICkitScripts.ScriptProgMem, 1);
                     PICkitFunctions.RunScript(PICkitScripts.ScriptVppOff, 1);
@@ -1092,7 +1092,7 @@ namespace QwikProgram2v2
             PICkitFunctions.ExecuteScriptUploadNoLen(getDebugVecDL);
             Array.Copy(PICkitFunctions.Usb_read_array, 1, debugVectorAry, 0, debugVectorAry.Length);
 
-            bool cbool = true;
+            bool debugVectorMatches = true;
             // These must match the bytes written in deviceWrite: 0x1234 reads back as 0x1A, 0xEF,
             // 0x09, 0xF0.
             if (debugVectorAry[0] != (byte)((debugVector >> 1) & 0xff) ||
@@ -1100,10 +1100,10 @@ namespace QwikProgram2v2
                 debugVectorAry[2] != (byte)((debugVector >> 9) & 0xff) ||
                 debugVectorAry[3] != (byte)(0xf0 | ((debugVector >> 17) & 0xf)))
             {
-                cbool = false;
+                debugVectorMatches = false;
             }
 
-            if (cbool == false)
+            if (debugVectorMatches == false)
             {
                 PICkitFunctions.RunScript(PICkitScripts.ScriptVppOff, 1);
                 conditionalVDDOff();
@@ -1147,9 +1147,9 @@ namespace QwikProgram2v2
                     // Only bits set in ConfigMasks are compared, so unimplemented bits can read
                     // back as anything.
                     cword &= PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ConfigMasks[i];
-                    uint temporaryuint = PICkitFunctions.DeviceBuffers.ConfigWords[i]
+                    uint expectedWord = PICkitFunctions.DeviceBuffers.ConfigWords[i]
                         & PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ConfigMasks[i];
-                    if (temporaryuint != cword)
+                    if (expectedWord != cword)
                     {
                         conditionalVDDOff();
 
@@ -1375,9 +1375,9 @@ namespace QwikProgram2v2
                     cword &= PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ConfigMasks[i];
                     // The expected erased value is the config blank under the same mask applied to
                     // the read word.
-                    int temporaryuint = PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ConfigMasks[i]
+                    int expectedWord = PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ConfigMasks[i]
                         & PICkitFunctions.DevFile.PartsList[PICkitFunctions.ActivePart].ConfigBlank[i];
-                    if (temporaryuint != cword)
+                    if (expectedWord != cword)
                     {
                         bw.ReportProgress(0, "Configuration erasure failed.");
                         return false;
